@@ -328,7 +328,7 @@ namespace ninja.zalronex.lib.Services
                 }
 
 
-                if (value.HasValue && double.TryParse(value, out double resInt))
+                if (value.HasValue && double.TryParse((string)value, out double resInt))
                 {
                     return resInt;
                 }
@@ -357,7 +357,7 @@ namespace ninja.zalronex.lib.Services
                 }
                
 
-                if (value.HasValue && int.TryParse(value, out int resInt))
+                if (value.HasValue && int.TryParse((string)value, out int resInt))
                 {
                     return resInt;
                 }
