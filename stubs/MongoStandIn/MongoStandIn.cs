@@ -152,11 +152,12 @@ public class MongoStandIn
                     return Insert(Collection(command), command["documents"].AsBsonArray).Merge(ok);
                 case "find":
                     var limit = command.GetValue("limit", 0).ToInt32();
-                    var found = Collection(command).Where(d => Matches(d, command.GetValue("filter", new BsonDocument()).AsBsonDocument));
+                    var filter = command.GetValue("filter", new BsonDocument()).AsBsonDocument;
+                    var found = Collection(command).Where(d => Matches(d, filter));
                     var batch = new BsonArray(limit > 0 ? found.Take(limit) : found);
                     return new BsonDocument("cursor", new BsonDocument
                     {
-                        { "firstBatch", batch }, { "id", 0L }, { "ns", $"{command["$db"]}.{command[0]}" },
+                        { "firstBatch", batch }, { "id", 0L }, { "ns", Namespace(command) },
                     }).Merge(ok);
                 case "update":
                     return Update(Collection(command), command["updates"].AsBsonArray).Merge(ok);
@@ -172,9 +173,11 @@ public class MongoStandIn
         }
     }
 
+    static string Namespace(BsonDocument command) => $"{command["$db"]}.{command[0]}";
+
     List<BsonDocument> Collection(BsonDocument command)
     {
-        var key = $"{command["$db"]}.{command[0]}";
+        var key = Namespace(command);
         if (!_collections.TryGetValue(key, out var documents))
         {
             _collections[key] = documents = new List<BsonDocument>();
@@ -186,8 +189,9 @@ public class MongoStandIn
     {
         var errors = new BsonArray();
         var n = 0;
-        foreach (var document in documents.Select(d => d.AsBsonDocument))
+        for (var i = 0; i < documents.Count; i++)
         {
+            var document = documents[i].AsBsonDocument;
             if (!document.Contains("_id"))
             {
                 document.InsertAt(0, new BsonElement("_id", ObjectId.GenerateNewId()));
@@ -196,7 +200,7 @@ public class MongoStandIn
             {
                 errors.Add(new BsonDocument
                 {
-                    { "index", errors.Count + n }, { "code", 11000 },
+                    { "index", i }, { "code", 11000 },
                     { "errmsg", $"E11000 duplicate key error dup key: {{ _id: {document["_id"]} }}" },
                 });
                 continue;

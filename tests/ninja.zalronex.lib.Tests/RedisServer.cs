@@ -22,6 +22,8 @@ public sealed class RedisServer : IDisposable
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         _process = Process.Start(new ProcessStartInfo("redis-server", $"--port {port} --bind 127.0.0.1 --save \"\" --appendonly no") { RedirectStandardOutput = true })!;
+        // Drained so that redis-server never blocks on a full pipe.
+        _process.BeginOutputReadLine();
         Url = $"127.0.0.1:{port}";
         for (var i = 0; Db == null; i++)
         {

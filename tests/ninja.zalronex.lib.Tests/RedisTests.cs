@@ -27,9 +27,9 @@ public class RedisTests
         Assert.True(condition());
     }
 
-    RedisService Start(int epoch = 105)
+    RedisService Start()
     {
-        _db.StringSet(CacheKey.CurrentEpoch(), epoch);
+        _db.StringSet(CacheKey.CurrentEpoch(), 105);
         return new RedisService(_redis.Config());
     }
 
@@ -130,13 +130,14 @@ public class RedisTests
     [Fact]
     public void TotalHashrateSumsRecentDevices()
     {
-        var client = Start().Client;
+        var service = Start();
+        var client = service.Client;
         client.Add(CacheKey.DeviceKey("abc", "d1"), new NinjaFighter { Hashrate = 100 }, CacheKey.DeviceIndex("abc"));
         client.Add(CacheKey.DeviceKey("def", "d2"), new NinjaFighter { Hashrate = 20.5 }, CacheKey.DeviceIndex("def"));
         client.Add(CacheKey.DeviceKey("def", "d3"), new NinjaFighter { Hashrate = 7, LastActiveDate = DateTime.UtcNow.AddMinutes(-6) }, CacheKey.DeviceIndex("def"));
         Eventually(() => _db.SetLength(CacheKey.DeviceIndex("def")) == 2);
 
-        new RedisService(_redis.Config()).UpdateTotalIHashrate();
+        service.UpdateTotalIHashrate();
         Eventually(() => client.GetDouble(CacheKey.CurrentHashrate()) == 120.5);
     }
 
