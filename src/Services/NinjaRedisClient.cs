@@ -66,7 +66,7 @@ namespace ninja.zalronex.lib.Services
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine("ERROR IN REDIS CLIENT", ex);
+                    Console.WriteLine("ERROR IN REDIS CLIENT {0}", ex);
                 }
 
                 // Reset outside the try so a failed refresh does not block later ticks.
@@ -79,7 +79,7 @@ namespace ninja.zalronex.lib.Services
             this.Initialize().GetAwaiter().GetResult();
         }
 
-        public async void SetEpoch(int newEpoch)
+        public void SetEpoch(int newEpoch)
         {
             this.Add(CacheKey.CurrentEpoch(), newEpoch);
             // Reads the epoch straight back from the cache, so the write above is expected to have
@@ -158,7 +158,7 @@ namespace ninja.zalronex.lib.Services
         public void UpdateShuriken(PersistedShuriken shuriken)
         {
            var shurikenKey = CacheKey.Shuriken(shuriken.Epoch, shuriken.NinjaIdentity, shuriken.Nonce);
-            this.Add(CacheKey.Shuriken(shuriken.Epoch, shuriken.NinjaIdentity, shuriken.Nonce), shuriken, new[] { CacheKey.ShurikenIdentityIndex(shuriken.Epoch, shuriken.NinjaIdentity), CacheKey.ShurikenIndex(shuriken.Epoch) });
+            this.Add(CacheKey.Shuriken(shuriken.Epoch, shuriken.NinjaIdentity, shuriken.Nonce), shuriken, new[] { CacheKey.ShurikenIdentityIndex(shuriken.Epoch, shuriken.NinjaIdentity), CacheKey.ShurikenIndex(shuriken.Epoch) }).GetAwaiter().GetResult();
         }
         /// <summary>
         /// Queues and stores a shuriken only the first time its key is seen; a resubmitted nonce is
@@ -167,12 +167,12 @@ namespace ninja.zalronex.lib.Services
         public void AddShuriken(PersistedShuriken shuriken)
         {
             var shurikenKey = CacheKey.Shuriken(shuriken.Epoch, shuriken.NinjaIdentity, shuriken.Nonce);
-            if (!_database.KeyExists(shurikenKey))
+            // Setting the key only when it is missing claims the nonce atomically, so concurrent
+            // submissions queue it once.
+            if (_database.StringSet(shurikenKey, ConvertToString(shuriken), when: When.NotExists))
             {
-                // Queued before the cache write, so the key can be missing briefly while the entry
-                // is already in the stream.
                 AddShurikenToValidationStream(shuriken);
-                this.Add(CacheKey.Shuriken(shuriken.Epoch, shuriken.NinjaIdentity, shuriken.Nonce), shuriken, new[] { CacheKey.ShurikenIdentityIndex(shuriken.Epoch, shuriken.NinjaIdentity), CacheKey.ShurikenIndex(shuriken.Epoch) });
+                this.Add(CacheKey.Shuriken(shuriken.Epoch, shuriken.NinjaIdentity, shuriken.Nonce), shuriken, new[] { CacheKey.ShurikenIdentityIndex(shuriken.Epoch, shuriken.NinjaIdentity), CacheKey.ShurikenIndex(shuriken.Epoch) }).GetAwaiter().GetResult();
             }
         }
 
@@ -240,15 +240,15 @@ namespace ninja.zalronex.lib.Services
             return values;
         }
 
-        public async void Add<T>(string key, T instance, string index = null) where T : class
+        public async Task Add<T>(string key, T instance, string index = null) where T : class
         {
-            Add<T>(key, instance, new[] { index });
+            await Add<T>(key, instance, new[] { index });
         }
 
         /// <summary>
         /// Index entries are added only after the value write succeeded.
         /// </summary>
-        public async void Add<T>(string key, T instance, string[] indices = null) where T : class
+        public async Task Add<T>(string key, T instance, string[] indices = null) where T : class
         {
             var res = await AddOrUpdate(key, instance);
 
@@ -256,13 +256,13 @@ namespace ninja.zalronex.lib.Services
             {
                 foreach (var index in indices)
                 {
-                    AddKeyToIndex(index, key);
+                    await AddKeyToIndex(index, key);
                 }
             }
         }
 
 
-        private async void AddKeyToIndex(string index, string key)
+        private async Task AddKeyToIndex(string index, string key)
         {
             await _database.SetAddAsync(index, key);
         }

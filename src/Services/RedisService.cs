@@ -68,13 +68,13 @@ namespace ninja.zalronex.lib.Services
         /// <summary>
         /// Deletes the set first so keys that no longer match the pattern drop out of the index.
         /// </summary>
-        public async void RebuildIndex(string index, string pattern)
+        public async Task RebuildIndex(string index, string pattern)
         {
             _redis.GetDatabase().KeyDelete(index);
-            UpdateIndex(index, pattern);
+            await UpdateIndex(index, pattern);
         }
 
-        public async void UpdateSolutionIndex(int epoch)
+        public async Task UpdateSolutionIndex(int epoch)
         {
            
             // Entries that no longer parse come back as null, hence the null check below.
@@ -98,14 +98,14 @@ namespace ninja.zalronex.lib.Services
         }
 
         /// <summary>
-        /// Walks every server of the connection with a page size of 250, so the result can be large
-        /// on big keyspaces.
+        /// Walks every primary of the connection with a page size of 250, so the result can be large
+        /// on big keyspaces; replicas are skipped since they hold their primary's keys.
         /// </summary>
         public List<string> SearchKeys(string pattern)
         {
             var res = new List<string>();
 
-            var servers = _redis.GetServers();
+            var servers = _redis.GetServers().Where(s => !s.IsReplica);
            
             foreach (var server in servers)
             {
@@ -120,15 +120,15 @@ namespace ninja.zalronex.lib.Services
             return res;
         }
 
-        public async void UpdateIndex(string index, string pattern)
+        public async Task UpdateIndex(string index, string pattern)
         {
             var list = SearchKeys(pattern);
 
-            _redis.GetDatabase().SetAddAsync(index, list.Select(s => new RedisValue(s)).ToArray());
+            await _redis.GetDatabase().SetAddAsync(index, list.Select(s => new RedisValue(s)).ToArray());
         }
         
 
-        public async void UpdateTotalIHashrate()
+        public void UpdateTotalIHashrate()
         {
             var allIndex = CacheKey.DeviceAllSearchKey();
             var keys = SearchKeys(allIndex);

@@ -15,13 +15,17 @@ public sealed class RedisServer : IDisposable
     public string Url { get; }
     public IDatabase Db { get; }
 
-    public RedisServer()
+    public RedisServer() : this("")
+    {
+    }
+
+    internal RedisServer(string options)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        _process = Process.Start(new ProcessStartInfo("redis-server", $"--port {port} --bind 127.0.0.1 --save \"\" --appendonly no") { RedirectStandardOutput = true })!;
+        _process = Process.Start(new ProcessStartInfo("redis-server", $"--port {port} --bind 127.0.0.1 --save \"\" --appendonly no {options}") { RedirectStandardOutput = true })!;
         // Drained so that redis-server never blocks on a full pipe.
         _process.BeginOutputReadLine();
         Url = $"127.0.0.1:{port}";
@@ -38,9 +42,9 @@ public sealed class RedisServer : IDisposable
         }
     }
 
-    public IConfiguration Config() => new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+    public IConfiguration Config(string? url = null) => new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
     {
-        ["redis:url"] = Url,
+        ["redis:url"] = url ?? Url,
         ["redis:port"] = Url.Split(':')[1],
     }).Build();
 

@@ -64,6 +64,9 @@ public class RedisTests
         service.Client.SetEpoch(107);
         Assert.Equal((107, 41, 31, null), (NinjaRedisClient.CurrentEpoch, NinjaRedisClient.CurrentSolutionThreshold, NinjaRedisClient.CurrentShurikenThreshold, NinjaRedisClient.CurrentRandomSeedHex));
         Assert.Single(_db.StreamGroupInfo("solutionProcessStream:107"));
+
+        _db.StringSet("solutionProcessStream:109", "not a stream");
+        Assert.Throws<RedisServerException>(() => service.Client.SetEpoch(109));
     }
 
     [Fact]
@@ -101,43 +104,55 @@ public class RedisTests
 
         client.UpdateShuriken(Shuriken(1, true));
         Eventually(() => client.Get<PersistedShuriken>(key)!.IsSolution);
+
+        _db.StringSet(CacheKey.ShurikenIndex(105), "not a set");
+        Assert.Throws<RedisServerException>(() => client.AddShuriken(Shuriken(2)));
     }
 
     [Fact]
-    public void IndexesHoldOnlyMatchingKeys()
+    public async Task IndexesHoldOnlyMatchingKeys()
     {
         var service = Start();
         service.Client.AddShuriken(Shuriken(1));
         service.Client.AddShuriken(Shuriken(2, true));
         Eventually(() => service.Client.GetIndexLength(CacheKey.ShurikenIndex(105)) == 2);
 
-        service.UpdateSolutionIndex(105);
-        Eventually(() => _db.SetLength(CacheKey.SolutionIndex(105)) == 1);
+        await service.UpdateSolutionIndex(105);
+        Assert.Equal(1, _db.SetLength(CacheKey.SolutionIndex(105)));
         Assert.Equal(CacheKey.Shuriken(105, "abc", [2, 1]), (string?)_db.SetMembers(CacheKey.SolutionIndex(105))[0]);
 
         _db.SetAdd("IDX:TEST", "SHURIKEN:105:gone");
         _db.StringSet("SHURIKEN:105:bad", "not json");
-        service.RebuildIndex("IDX:TEST", CacheKey.ShurikenSearchKey(105));
-        Eventually(() => _db.SetLength("IDX:TEST") == 3);
+        await service.RebuildIndex("IDX:TEST", CacheKey.ShurikenSearchKey(105));
+        Assert.Equal(3, _db.SetLength("IDX:TEST"));
         Assert.DoesNotContain("SHURIKEN:105:gone", service.Client.GetKeys("IDX:TEST"));
 
         _db.SetAdd("IDX:TEST", "SHURIKEN:105:gone");
         var entries = service.Client.GetEntries<PersistedShuriken>("IDX:TEST");
         Assert.Equal(4, entries.Count);
         Assert.Equal(2, entries.Count(e => e == null));
+
+        _db.StringSet(CacheKey.SolutionIndex(105), "not a set");
+        await Assert.ThrowsAsync<RedisServerException>(() => service.UpdateSolutionIndex(105));
     }
 
     [Fact]
-    public void TotalHashrateSumsRecentDevices()
+    public async Task TotalHashrateSumsRecentDevices()
     {
         var service = Start();
         var client = service.Client;
-        client.Add(CacheKey.DeviceKey("abc", "d1"), new NinjaFighter { Hashrate = 100 }, CacheKey.DeviceIndex("abc"));
-        client.Add(CacheKey.DeviceKey("def", "d2"), new NinjaFighter { Hashrate = 20.5 }, CacheKey.DeviceIndex("def"));
-        client.Add(CacheKey.DeviceKey("def", "d3"), new NinjaFighter { Hashrate = 7, LastActiveDate = DateTime.UtcNow.AddMinutes(-6) }, CacheKey.DeviceIndex("def"));
+        await client.Add(CacheKey.DeviceKey("abc", "d1"), new NinjaFighter { Hashrate = 100 }, CacheKey.DeviceIndex("abc"));
+        await client.Add(CacheKey.DeviceKey("def", "d2"), new NinjaFighter { Hashrate = 20.5 }, CacheKey.DeviceIndex("def"));
+        await client.Add(CacheKey.DeviceKey("def", "d3"), new NinjaFighter { Hashrate = 7, LastActiveDate = DateTime.UtcNow.AddMinutes(-6) }, CacheKey.DeviceIndex("def"));
         Eventually(() => _db.SetLength(CacheKey.DeviceIndex("def")) == 2);
 
         service.UpdateTotalIHashrate();
+        Eventually(() => client.GetDouble(CacheKey.CurrentHashrate()) == 120.5);
+
+        using var replica = new RedisServer($"--replicaof 127.0.0.1 {_redis.Url.Split(':')[1]}");
+        Eventually(() => replica.Db.KeyExists(CacheKey.DeviceKey("def", "d3")));
+        _db.KeyDelete(CacheKey.CurrentHashrate());
+        new RedisService(_redis.Config($"{_redis.Url},{replica.Url}")).UpdateTotalIHashrate();
         Eventually(() => client.GetDouble(CacheKey.CurrentHashrate()) == 120.5);
     }
 
