@@ -64,10 +64,8 @@ public static class Program
         shurikens[1].IsSolution = true;
         shurikens[1].UpdatedDate = DateTime.UtcNow;
         redis.Client.UpdateShuriken(shurikens[1]);
-        await Task.Delay(200);
         await redis.UpdateSolutionIndex(epoch);
         await redis.Client.Add(CacheKey.DeviceKey(identity, "rig-1"), new NinjaFighter { Id = "rig-1", Name = "rig-1", Hashrate = 1250.5 }, CacheKey.DeviceIndex(identity));
-        await Task.Delay(200);
         redis.UpdateTotalIHashrate();
         await Task.Delay(200);
         Log(logger, $"Shurikens of {identity}: {string.Join(", ", redis.Client.GetKeys(CacheKey.ShurikenIdentityIndex(epoch, identity)))}");

@@ -97,13 +97,13 @@ public class RedisTests
 
         client.AddShuriken(shuriken);
         client.AddShuriken(Shuriken(1, true));
-        Eventually(() => _db.SetContains(CacheKey.ShurikenIndex(105), key) && _db.SetContains(CacheKey.ShurikenIdentityIndex(105, "abc"), key));
+        Assert.True(_db.SetContains(CacheKey.ShurikenIndex(105), key) && _db.SetContains(CacheKey.ShurikenIdentityIndex(105, "abc"), key));
         Assert.Equal(1, _db.StreamLength("solutionProcessStream:105"));
         Assert.Contains("\"IsSolution\":false", (string?)_db.StreamRange("solutionProcessStream:105")[0]["shuriken"]);
         Assert.False(client.Get<PersistedShuriken>(key)!.IsSolution);
 
         client.UpdateShuriken(Shuriken(1, true));
-        Eventually(() => client.Get<PersistedShuriken>(key)!.IsSolution);
+        Assert.True(client.Get<PersistedShuriken>(key)!.IsSolution);
 
         _db.StringSet(CacheKey.ShurikenIndex(105), "not a set");
         Assert.Throws<RedisServerException>(() => client.AddShuriken(Shuriken(2)));
@@ -115,7 +115,7 @@ public class RedisTests
         var service = Start();
         service.Client.AddShuriken(Shuriken(1));
         service.Client.AddShuriken(Shuriken(2, true));
-        Eventually(() => service.Client.GetIndexLength(CacheKey.ShurikenIndex(105)) == 2);
+        Assert.Equal(2, service.Client.GetIndexLength(CacheKey.ShurikenIndex(105)));
 
         await service.UpdateSolutionIndex(105);
         Assert.Equal(1, _db.SetLength(CacheKey.SolutionIndex(105)));
@@ -144,7 +144,7 @@ public class RedisTests
         await client.Add(CacheKey.DeviceKey("abc", "d1"), new NinjaFighter { Hashrate = 100 }, CacheKey.DeviceIndex("abc"));
         await client.Add(CacheKey.DeviceKey("def", "d2"), new NinjaFighter { Hashrate = 20.5 }, CacheKey.DeviceIndex("def"));
         await client.Add(CacheKey.DeviceKey("def", "d3"), new NinjaFighter { Hashrate = 7, LastActiveDate = DateTime.UtcNow.AddMinutes(-6) }, CacheKey.DeviceIndex("def"));
-        Eventually(() => _db.SetLength(CacheKey.DeviceIndex("def")) == 2);
+        Assert.Equal(2, _db.SetLength(CacheKey.DeviceIndex("def")));
 
         service.UpdateTotalIHashrate();
         Eventually(() => client.GetDouble(CacheKey.CurrentHashrate()) == 120.5);
