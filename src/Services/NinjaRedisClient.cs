@@ -158,7 +158,7 @@ namespace ninja.zalronex.lib.Services
         public void UpdateShuriken(PersistedShuriken shuriken)
         {
            var shurikenKey = CacheKey.Shuriken(shuriken.Epoch, shuriken.NinjaIdentity, shuriken.Nonce);
-            this.Add(CacheKey.Shuriken(shuriken.Epoch, shuriken.NinjaIdentity, shuriken.Nonce), shuriken, new[] { CacheKey.ShurikenIdentityIndex(shuriken.Epoch, shuriken.NinjaIdentity), CacheKey.ShurikenIndex(shuriken.Epoch) }).GetAwaiter().GetResult();
+            this.Add(shurikenKey, shuriken, new[] { CacheKey.ShurikenIdentityIndex(shuriken.Epoch, shuriken.NinjaIdentity), CacheKey.ShurikenIndex(shuriken.Epoch) }).GetAwaiter().GetResult();
         }
         /// <summary>
         /// Queues and stores a shuriken only the first time its key is seen; a resubmitted nonce is
@@ -172,7 +172,7 @@ namespace ninja.zalronex.lib.Services
             if (_database.StringSet(shurikenKey, ConvertToString(shuriken), when: When.NotExists))
             {
                 AddShurikenToValidationStream(shuriken);
-                this.Add(CacheKey.Shuriken(shuriken.Epoch, shuriken.NinjaIdentity, shuriken.Nonce), shuriken, new[] { CacheKey.ShurikenIdentityIndex(shuriken.Epoch, shuriken.NinjaIdentity), CacheKey.ShurikenIndex(shuriken.Epoch) }).GetAwaiter().GetResult();
+                this.Add(shurikenKey, shuriken, new[] { CacheKey.ShurikenIdentityIndex(shuriken.Epoch, shuriken.NinjaIdentity), CacheKey.ShurikenIndex(shuriken.Epoch) }).GetAwaiter().GetResult();
             }
         }
 
@@ -296,10 +296,9 @@ namespace ninja.zalronex.lib.Services
         /// </summary>
         public async Task<bool> AddOrUpdate<T>(string key, T instance, TimeSpan? expiration = null) where T : class
         {
-            var toUpperKey = key;
             try
             {
-                await _database.StringSetAsync(toUpperKey, ConvertToString(instance), expiration);
+                await _database.StringSetAsync(key, ConvertToString(instance), expiration);
             }
             catch (Exception ex)
             {
@@ -311,11 +310,9 @@ namespace ninja.zalronex.lib.Services
 
         public double? GetDouble(string key)
         {
-            var toUpperKey = key;
-
             try
             {
-                var value = _database.StringGet(toUpperKey);
+                var value = _database.StringGet(key);
 
                 if (value.HasValue)
                 {
@@ -328,9 +325,9 @@ namespace ninja.zalronex.lib.Services
                 }
 
 
-                if (value.HasValue && double.TryParse((string)value, out double resInt))
+                if (value.HasValue && double.TryParse((string)value, out double resDouble))
                 {
-                    return resInt;
+                    return resDouble;
                 }
 
             }
@@ -342,11 +339,9 @@ namespace ninja.zalronex.lib.Services
         }
         public int? GetInt(string key)
         {
-            var toUpperKey = key;
-
             try
             {
-                var value = _database.StringGet(toUpperKey);
+                var value = _database.StringGet(key);
 
                 if (value.HasValue)
                 {
@@ -372,11 +367,9 @@ namespace ninja.zalronex.lib.Services
 
         public string GetString(string key)
         {
-            var toUpperKey = key;
-
             try
             {
-                var value = _database.StringGet(toUpperKey);
+                var value = _database.StringGet(key);
 
                
 
@@ -399,11 +392,10 @@ namespace ninja.zalronex.lib.Services
             TimeSpan? expiration = null) where T : class
         {
             string toParse = null;
-            var toUpperKey = key;
 
             try
             {
-                toParse = _database.StringGet(toUpperKey);
+                toParse = _database.StringGet(key);
             }
             catch (Exception ex)
             {

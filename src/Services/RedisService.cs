@@ -1,18 +1,7 @@
-using MongoDB.Bson;
-using MongoDB.Bson.Serialization.Serializers;
-using MongoDB.Driver;
 using ninja.zalronex.lib.Caching;
-using ninja.zalronex.lib.Extensions;
 using ninja.zalronex.lib.Model;
 using StackExchange.Redis;
-using System.Data;
 using Microsoft.Extensions.Configuration;
-using System.Net.Http.Json;
-using System.Text.Json;
-using static StackExchange.Redis.Role;
-using Microsoft.Extensions.Options;
-using static MongoDB.Driver.WriteConcern;
-using System.Numerics;
 
 namespace ninja.zalronex.lib.Services
 {
@@ -130,8 +119,7 @@ namespace ninja.zalronex.lib.Services
 
         public void UpdateTotalIHashrate()
         {
-            var allIndex = CacheKey.DeviceAllSearchKey();
-            var keys = SearchKeys(allIndex);
+            var keys = SearchKeys(CacheKey.DeviceAllSearchKey());
             // A device counts as active only if it was seen within the last five minutes.
             var list = Client.GetEntries<NinjaFighter>(keys).Where(q => q != null && q.LastActiveDate.AddMinutes(5) > DateTime.UtcNow).ToList();
             var totalHashrate = list.Sum(s => s.Hashrate);
