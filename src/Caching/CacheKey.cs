@@ -64,8 +64,8 @@ public static class CacheKey
     }
 
     /// <summary>
-    /// Also matches index keys? No: index keys start with "IDX:", so this pattern matches only the
-    /// per-shuriken keys of the epoch.
+    /// Index keys start with "IDX:", so this pattern matches only the per-shuriken keys of the
+    /// epoch.
     /// </summary>
     public static string ShurikenSearchKey(int epoch)
     {
@@ -78,11 +78,11 @@ public static class CacheKey
         return $"SHURIKEN:{epoch}:{identity}:*";
     }
 
-    public static string Shuriken(int epoch, string identity, byte[] shuriken)
+    public static string Shuriken(int epoch, string identity, byte[] nonce)
     {
-        // Hex text gives one key per distinct shuriken byte sequence, so an identical shuriken
-        // maps to the same key.
-        return $"SHURIKEN:{epoch}:{identity}:{Convert.ToHexString(shuriken)}";
+        // Hex text gives one key per distinct nonce byte sequence, so a resubmitted nonce maps to
+        // the same key.
+        return $"SHURIKEN:{epoch}:{identity}:{Convert.ToHexString(nonce)}";
     }
 
     public static string ShurikenIdentityIndex(int epoch, string identity)

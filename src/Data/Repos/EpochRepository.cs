@@ -29,14 +29,14 @@ public class EpochRepository
     public async Task<Epoch?> GetAsync(int id) =>
         await _epochs.Find(x => x.Id == id).FirstOrDefaultAsync();
 
-    public async Task CreateAsync(Epoch newBook) =>
-        await _epochs.InsertOneAsync(newBook);
+    public async Task CreateAsync(Epoch newEpoch) =>
+        await _epochs.InsertOneAsync(newEpoch);
 
     /// <summary>
     /// With isUpsert false, an id that matches nothing changes nothing and throws no error.
     /// </summary>
-    public async Task UpdateAsync(int id, Epoch updatedBook, bool isUpsert = false) =>
-        await _epochs.ReplaceOneAsync(x => x.Id == id, updatedBook, new ReplaceOptions { IsUpsert = isUpsert });
+    public async Task UpdateAsync(int id, Epoch updatedEpoch, bool isUpsert = false) =>
+        await _epochs.ReplaceOneAsync(x => x.Id == id, updatedEpoch, new ReplaceOptions { IsUpsert = isUpsert });
 
     public async Task RemoveAsync(int id) =>
         await _epochs.DeleteOneAsync(x => x.Id == id);

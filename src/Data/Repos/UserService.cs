@@ -31,18 +31,18 @@ public class UserService
     public async Task<User?> GetAsync(string id) =>
         await _users.Find(x => x.Identity == id).FirstOrDefaultAsync();
 
-    public async Task CreateAsync(User newBook) =>
-        await _users.InsertOneAsync(newBook);
+    public async Task CreateAsync(User newUser) =>
+        await _users.InsertOneAsync(newUser);
 
     /// <summary>
     /// Matches on the result's document id, which defaults to "identity-epoch", not on the member
     /// identity alone.
     /// </summary>
-    public async Task UpdateEpochResultAsync(string id, EpochResult updatedBook, bool isUpsert = false) =>
-        await _epochResults.ReplaceOneAsync(x => x.Id == id, updatedBook, new ReplaceOptions { IsUpsert = isUpsert });
+    public async Task UpdateEpochResultAsync(string id, EpochResult updatedEpochResult, bool isUpsert = false) =>
+        await _epochResults.ReplaceOneAsync(x => x.Id == id, updatedEpochResult, new ReplaceOptions { IsUpsert = isUpsert });
 
-    public async Task UpdateAsync(string id, User updatedBook, bool isUpsert = false) =>
-        await _users.ReplaceOneAsync(x => x.Identity == id, updatedBook, new ReplaceOptions { IsUpsert = isUpsert });
+    public async Task UpdateAsync(string id, User updatedUser, bool isUpsert = false) =>
+        await _users.ReplaceOneAsync(x => x.Identity == id, updatedUser, new ReplaceOptions { IsUpsert = isUpsert });
 
     public async Task RemoveAsync(string id) =>
         await _users.DeleteOneAsync(x => x.Identity == id);
