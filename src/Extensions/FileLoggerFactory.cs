@@ -1,4 +1,3 @@
-using System.Dynamic;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using ninja.zalronex.lib.Logging;
@@ -31,9 +30,9 @@ namespace ninja.zalronex.lib.Extensions
     public class FileLoggerProvider : ILoggerProvider
     {
         string path;
-        public FileLoggerProvider(string _path)
+        public FileLoggerProvider(string path)
         {
-            path = _path;
+            this.path = path;
         }
         /// <summary>
         /// Each category gets its own logger, but all of them write to the same directory.

@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.Text.Json;
 using Microsoft.Extensions.Logging;
 
 namespace ninja.zalronex.lib.Logging
@@ -54,7 +52,7 @@ namespace ninja.zalronex.lib.Logging
                     var strError = "";
                     if(exception != null)
                     {
-                        strError = $"{nl}{exception.GetType()?.ToString()}: {exception.Message}{nl}{exception.StackTrace}{nl}";
+                        strError = $"{nl}{exception.GetType()}: {exception.Message}{nl}{exception.StackTrace}{nl}";
                     }
                     // Each line is timestamp, level and message, separated by tabs; exception
                     // details follow on their own lines.

@@ -2,7 +2,6 @@ using ninja.zalronex.lib.Caching;
 using ninja.zalronex.lib.Model;
 using StackExchange.Redis;
 using System.Collections.Generic;
-using System.Text;
 using System.Text.Json;
 
 namespace ninja.zalronex.lib.Services
