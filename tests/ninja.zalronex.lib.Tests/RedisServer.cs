@@ -25,7 +25,8 @@ public sealed class RedisServer : IDisposable
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        _process = Process.Start(new ProcessStartInfo("redis-server", $"--port {port} --bind 127.0.0.1 --save \"\" --appendonly no {options}") { RedirectStandardOutput = true })!;
+        // A sync delay of 0 lets a primary send its keys to a new replica at once instead of after 5 s.
+        _process = Process.Start(new ProcessStartInfo("redis-server", $"--port {port} --bind 127.0.0.1 --save \"\" --appendonly no --repl-diskless-sync-delay 0 {options}") { RedirectStandardOutput = true })!;
         // Drained so that redis-server never blocks on a full pipe.
         _process.BeginOutputReadLine();
         Url = $"127.0.0.1:{port}";

@@ -149,8 +149,6 @@ public class RedisTests
         service.UpdateTotalIHashrate();
         Eventually(() => client.GetDouble(CacheKey.CurrentHashrate()) == 120.5);
 
-        // The primary otherwise waits 5 s before it sends its keys to a new replica.
-        _db.Execute("CONFIG", "SET", "repl-diskless-sync-delay", "0");
         using var replica = new RedisServer($"--replicaof 127.0.0.1 {_redis.Url.Split(':')[1]}");
         Eventually(() => replica.Db.KeyExists(CacheKey.DeviceKey("def", "d3")));
         _db.KeyDelete(CacheKey.CurrentHashrate());
